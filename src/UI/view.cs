@@ -200,7 +200,7 @@ internal sealed class GlossaryView: IView {
     badge.text = found && language != Core.Glossary.Locale? language.ToUpperInvariant(): "";
     // Falls back from Body to Short to the "missing" text, so the body is never empty.
     body.text = Localize(Core.Markup.ToTmp(found? entry.Body ?? entry.Short ?? Core.Glossary.Ui("missing"): Core.Glossary.Ui("missing"), window.Key, style));
-    see.text = found && entry.See.Length > 0 ? Core.Markup.Plain(Core.Glossary.Ui("seeAlso")) + " " + string.Join(", ", entry.See.Select(k => Core.Markup.Link(k, owner: window.Key, style: style))): "";
+    see.text = found && entry.See.Length > 0 ? Core.Markup.Plain(Core.Glossary.Ui("seeAlso")) + " " + string.Join(", ", entry.See.Select(k => Core.Markup.Link(k, null, window.Key, style))): "";
 
     Layout();
   }
