@@ -326,11 +326,25 @@ internal static class Program
                 var text = Utils.FindChild(w.View.Root.transform, name)?.GetComponent<TMP_Text>();
                 if (text != null && text.isActiveAndEnabled && text.text.Length > 0) Print("  " + name.ToLowerInvariant() + ": ", text.text);
             }
+            foreach (var text in w.View.Texts) Links(text);
         }
         if (dialog != null && dialog.gameObject.activeSelf)
         {
             Print("compendium: ", dialog.m_textAreaTopic.text);
             Print("  ", dialog.m_textArea.text);
+            Links(dialog.m_textArea);
+        }
+    }
+
+    /// <summary>Where a text's links are on the screen, to point at them.</summary>
+    private static void Links(TMP_Text text)
+    {
+        if (!text.isActiveAndEnabled) return;
+        var info = text.textInfo;
+        for (int i = 0; i < info.linkCount; i++)
+        {
+            var b = Geo.LinkBox(text, i);
+            Console.WriteLine($"  link {info.linkInfo[i].GetLinkID()} at ({(b.Left + b.Right) / 2:0},{(b.Top + b.Bottom) / 2:0})");
         }
     }
 
