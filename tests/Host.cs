@@ -29,6 +29,10 @@ internal static class Host
   /// <summary>What the script printed after the last line that starts with the marker.</summary>
   internal static string After(this string output, string marker) => output.Substring(output.LastIndexOf(marker, StringComparison.Ordinal));
 
+  /// <summary>What each "show" printed, in order.</summary>
+  internal static string[] Shown(this string output) =>
+    output.Split("> show\n").Skip(1).Select(block => block.Split("\n> ")[0]).ToArray();
+
   /// <summary>A new plugin folder with glossary files at the given relative paths.</summary>
   internal static string Root(params (string Path, string Json)[] files)
   {
