@@ -99,3 +99,97 @@ public class JobTests
     Assert.DoesNotContain("event: Opened", output.After("> click"));
   }
 }
+
+public class JobTests2
+{
+  private const string Hover = JobTests.Hover;
+
+  [Fact]
+  public void TermLinks_ChainAChildBesideItsParentAndCloseWithTheBranch()
+  {
+    var output = Host.Run($"""
+      {Hover}
+      move 395 269
+      wait 0.2
+      show
+      move 1000 900
+      wait 1
+      show
+      """);
+    var shown = output.Shown();
+    Assert.Contains("window 2 key=valheim.rested parent=1 pinned=no box=(528,148)", shown[0]);
+    Assert.Contains("event: Closed valheim.rested", output);
+    Assert.DoesNotContain("window", shown[1]);
+  }
+
+  [Fact]
+  public void PinUnpinClose_ByClickButtonsAndLockTimer()
+  {
+    var output = Host.Run($"""
+      {Hover}
+      move 300 200
+      click
+      show
+      move 479 167
+      click
+      show
+      move 501 167
+      click
+      show
+      set Timing LockAfter 1
+      move 120 110
+      wait 0.6
+      move 300 200
+      wait 0.5
+      show
+      wait 0.6
+      show
+      """);
+    var shown = output.Shown();
+    Assert.Contains("pinned=yes", shown[0]);
+    Assert.Contains("pinned=no", shown[1]);
+    Assert.DoesNotContain("window", shown[2]);
+    Assert.Matches(@"pinned=no box=\S+ lock=0\.[45]", shown[3]);
+    Assert.Contains("pinned=yes", shown[4]);
+    Assert.Contains("event: Pinned valheim.stamina", output.After("> wait 0.6"));
+  }
+
+  [Fact]
+  public void Keys_OpenPinnedCloseNewestOrAllAndScroll()
+  {
+    var output = Host.Run($"""
+      {Hover}
+      key Escape
+      move 120 110
+      key F1
+      key Escape
+      key F1
+      move 395 269
+      key F1
+      key Escape LeftShift
+      show
+      move 120 110
+      key F1
+      hold Escape 1
+      show
+      register Big {Host.Root(("big.json", """{ "$locale": "en", "big": { "one": { "title": "Big", "body": "1\n\n2\n\n3\n\n4\n\n5\n\n6\n\n7\n\n8\n\n9\n\n10 [[valheim.rested]]" } } }"""))}/big.json
+      screen 800 300
+      element big 100 20 80 40 big.one
+      move 120 30
+      key F1
+      move 200 150
+      show
+      wheel -1
+      show
+      """);
+    Assert.Contains("> key Escape\nevent: Closed valheim.stamina\ngame: Escape\n", output);
+    Assert.Contains("> key F1\nevent: Pinned valheim.stamina\nevent: Opened valheim.stamina\ngame: F1\n> key Escape\nevent: Closed valheim.stamina\n> key F1", output);
+    Assert.Contains("> key F1\nevent: Pinned valheim.rested\nevent: Opened valheim.rested\ngame: F1\n> key Escape LeftShift\nevent: Closed valheim.rested\nevent: Closed valheim.stamina\n> show", output);
+    var shown = output.Shown();
+    Assert.DoesNotContain("window", shown[0]);
+    Assert.DoesNotContain("window", shown[1]);
+    var before = System.Text.RegularExpressions.Regex.Match(shown[2], @"link dt:valheim.rested at \(\d+,(\d+)\)").Groups[1].Value;
+    var after = System.Text.RegularExpressions.Regex.Match(shown[3], @"link dt:valheim.rested at \(\d+,(\d+)\)").Groups[1].Value;
+    Assert.Equal(int.Parse(before) - 40, int.Parse(after));
+  }
+}

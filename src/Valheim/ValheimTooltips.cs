@@ -24,8 +24,9 @@ internal static class EscapePatch
             __result = false;
             return false;
         }
-        // Only Escape is taken over, and only while windows are open.
-        if (key != KeyCode.Escape || !Manager.Active || Manager.Windows.Count == 0) return true;
+        // Only Escape is taken over. With no window open Manager.Escape passes the press on, unless
+        // Shift+Esc closed them all in this frame.
+        if (key != KeyCode.Escape || !Manager.Active) return true;
 
         bool pressed;
         Manager.Reading = true;
