@@ -193,3 +193,131 @@ public class JobTests2
     Assert.Equal(int.Parse(before) - 40, int.Parse(after));
   }
 }
+
+public class JobTests3
+{
+  private const string Hover = JobTests.Hover;
+  private const string Sword = """
+    tooltip sword 300 300 64 64 Sword | Costs stamina to swing.
+    move 320 320
+    wait 0.6
+    """;
+
+  [Fact]
+  public void ValheimTooltips_AreAdoptedLinkedChainedAndPinnedAsACopy()
+  {
+    var output = Host.Run($"""
+      {Sword}
+      show
+      move 453 345
+      wait 0.2
+      tiptext sword Now about weight.
+      show
+      move 320 320
+      key F1
+      move 1000 900
+      wait 1
+      show
+      set General ValheimTooltips false
+      tooltip axe 600 300 64 64 Axe | Chops wood.
+      move 620 320
+      wait 0.6
+      show
+      """);
+    var shown = output.Shown();
+    Assert.Contains("window 1 valheim tooltip (adopted) parent=- pinned=no box=(372,300)-(692,450)", shown[0]);
+    Assert.Contains("text: Costs [stamina](valheim.stamina) to swing.", shown[0]);
+    Assert.Contains("> tiptext sword Now about weight.\nevent: Closed valheim.stamina\n", output);
+    Assert.Contains("text: Now about [weight](valheim.weight).", shown[1]);
+    Assert.Contains("valheim tooltip (pinned copy) parent=- pinned=yes", shown[2]);
+    Assert.DoesNotContain("Axe", shown[3]);
+  }
+
+  [Fact]
+  public void Lexicon_ListsSearchesAndOpensWindowsWhileTypingHidesKeys()
+  {
+    var output = Host.Run("""
+      text Ravens | The ravens speak of stamina.
+      compendium
+      show
+      move 430 172
+      wait 0.2
+      type eitr
+      key Escape
+      show
+      compendium 1
+      show
+      """);
+    Assert.Contains("pages: DeepTip lexicon | Ravens", output);
+    var shown = output.Shown();
+    Assert.Contains("compendium: DeepTip lexicon\n  Valheim\n  • [Comfort](valheim.comfort) – How long Rested lasts.", shown[0]);
+    Assert.Contains("  DeepTip\n  • [DeepTip lexicon](deeptip.lexicon)", shown[0]);
+    Assert.Contains("event: Opened valheim.comfort", output);
+    Assert.Contains("  Valheim\n  • [Eitr](valheim.eitr) – Magic's resource, from Mistlands food.\n  \n  link", shown[1]);
+    Assert.DoesNotContain("Comfort", shown[1].After("compendium:"));
+    Assert.Contains("key=valheim.comfort", shown[1]);
+    Assert.Contains("The ravens speak of [stamina](valheim.stamina).", shown[2]);
+  }
+
+  [Fact]
+  public void Api_RegistersRendersOpensAndRaisesEvents()
+  {
+    var file = Host.Root(("mod.json", """{ "$locale": "en", "mod": { "gold": { "title": "Gold", "short": "Shiny", "body": "Worth {price} coins.", "aliases": ["gold"] } } }"""));
+    var output = Host.Run($"""
+      register Mod {file}/mod.json
+      ask mod.gold
+      render **a** [[mod.gold]]
+      link Some gold here, more gold.
+      element bag 100 100 80 40 x
+      open mod.gold bag pinned
+      value price 12
+      show
+      closeall
+      unregister Mod
+      ask mod.gold
+      """);
+    Assert.Contains("event: Changed\nregister: True", output);
+    Assert.Contains("ask: has=True title=Gold short=Shiny", output);
+    Assert.Contains("render: <b>a</b> <link=\"dt:mod.gold\"><color=#F6C453>Gold</color></link>", output);
+    Assert.Contains("link: Some <link=\"dt:mod.gold\"><color=#F6C453>gold</color></link> here, more gold.", output);
+    Assert.Contains("event: Pinned mod.gold\nevent: Opened mod.gold\nopen: True", output);
+    Assert.Contains("body: Worth 12 coins.", output.Shown()[0]);
+    Assert.Contains("> closeall\nevent: Closed mod.gold\n> unregister Mod\nevent: Changed", output);
+    Assert.Contains("ask: has=False title=- short=-", output);
+  }
+
+  [Fact]
+  public void Settings_TakeEffect()
+  {
+    var output = Host.Run($"""
+      set Windows RootSides top, left
+      set Windows Hints false
+      set Windows CloseButton false
+      element gem 100 300 80 40 valheim.stamina
+      move 120 310
+      wait 0.6
+      show
+      render [[valheim.stamina]]
+      set Colors Link #FF0000
+      render [[valheim.stamina]]
+      set General Enabled false
+      """);
+    var shown = output.Shown();
+    Assert.Matches(@"window 1 key=valheim.stamina parent=- pinned=no box=\(100,\d+\)-\(\d+,292\)", shown[0]);
+    Assert.DoesNotContain("hint:", shown[0]);
+    Assert.Contains("<color=#FF0000>Stamina", output);
+    Assert.Contains("> set General Enabled false\nevent: Closed valheim.stamina", output);
+  }
+
+  [Fact]
+  public void Look_IsTakenFromValheimsTooltipAndFollowsTheGuiScale()
+  {
+    var output = Host.Run($"""
+      scale 2
+      {Hover}
+      show
+      """);
+    Assert.Contains("Look taken from Valheim's tooltip: font Norse, size 15.", output);
+    Assert.Contains("box=(100,148)-(940,", output.Shown()[0]);
+  }
+}
