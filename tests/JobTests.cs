@@ -89,14 +89,19 @@ public class JobTests
       move 120 110
       click
       wait 1
+      move 1000 900
+      unmark gem
+      move 120 110
+      wait 1
       """);
     var shown = output.Shown();
     Assert.DoesNotContain("window", shown[0]);
     Assert.Contains("window 1 key=valheim.stamina parent=- pinned=no box=(100,148)-(520,348)", shown[1]);
     Assert.Contains("see: See also: [Rested](valheim.rested), [Health](valheim.health)", shown[1]);
     Assert.Contains("hint: Click to pin · Esc closes", shown[1]);
-    Assert.Contains("event: Closed valheim.stamina", output.After("> move 1000 900"));
-    Assert.DoesNotContain("event: Opened", output.After("> click"));
+    Assert.Contains("event: Closed valheim.stamina", output.After("> wait 0.5"));
+    Assert.DoesNotContain("event: Opened", output.After("> click").Split("> move 1000")[0]);
+    Assert.DoesNotContain("event: Opened", output.After("> unmark"));
   }
 }
 
