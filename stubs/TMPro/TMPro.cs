@@ -54,12 +54,18 @@ namespace TMPro
         public Vector2 GetPreferredValues(string text) => Layout(text, 0f).Size;
         public Vector2 GetPreferredValues(string text, float width, float height) => Layout(text, width).Size;
 
-        /// <summary>Laid out anew on each read, at the rect's width.</summary>
+        TMP_TextInfo laidInfo;
+        (string, bool, float, TextWrappingModes, Vector2, Vector2) laidFor;
+
+        /// <summary>Laid out at the rect's width, anew when the text, its settings or its rect change.</summary>
         public TMP_TextInfo textInfo
         {
             get
             {
                 var size = rectTransform.LocalSize;
+                var key = (text, richText, fontSize, textWrappingMode, size, rectTransform.pivot);
+                if (laidInfo != null && laidFor.Equals(key)) return laidInfo;
+                laidFor = key;
                 var layout = Layout(text, textWrappingMode == TextWrappingModes.Normal ? size.x : 0f);
                 var info = new TMP_TextInfo { characterCount = layout.Chars.Count, characterInfo = new TMP_CharacterInfo[layout.Chars.Count] };
                 float left = -rectTransform.pivot.x * size.x, top = (1f - rectTransform.pivot.y) * size.y;
@@ -80,7 +86,7 @@ namespace TMPro
                 }
                 info.linkInfo = layout.Links.ToArray();
                 info.linkCount = layout.Links.Count;
-                return info;
+                return laidInfo = info;
             }
         }
 
