@@ -103,11 +103,7 @@ public class JobTests
     Assert.DoesNotContain("event: Opened", output.After("> click").Split("> move 1000")[0]);
     Assert.DoesNotContain("event: Opened", output.After("> unmark"));
   }
-}
 
-public class JobTests2
-{
-  private const string Hover = JobTests.Hover;
 
   [Fact]
   public void TermLinks_ChainAChildBesideItsParentAndCloseWithTheBranch()
@@ -197,11 +193,7 @@ public class JobTests2
     var after = System.Text.RegularExpressions.Regex.Match(shown[3], @"link dt:valheim.rested at \(\d+,(\d+)\)").Groups[1].Value;
     Assert.Equal(int.Parse(before) - 40, int.Parse(after));
   }
-}
 
-public class JobTests3
-{
-  private const string Hover = JobTests.Hover;
   private const string Sword = """
     tooltip sword 300 300 64 64 Sword | Costs stamina to swing.
     move 320 320
