@@ -128,12 +128,12 @@ internal static class Program
     }
 
     /// <summary>An element of the hud at top-left screen pixels, at the current GUI scale.</summary>
-    private static GameObject Element(string name, string[] a)
+    private static GameObject Element(string name, string[] a, bool image = true)
     {
         if (elements.TryGetValue(name, out var old)) Object.Destroy(old);
         float s = hudScaler.scaleFactor;
         var go = Child(hudScaler.transform, name, F(a[2]) / s, F(a[3]) / s, F(a[4]) / s, F(a[5]) / s);
-        go.AddComponent<Image>();
+        if (image) go.AddComponent<Image>();
         return elements[name] = go;
     }
 
@@ -197,6 +197,17 @@ internal static class Program
                 Api.Mark(Element(a[1], a), a[6], a.Length > 7 ? a[7] : null);
                 Frame();
                 break;
+            case "page":
+            {
+                // As another mod: its own text on the hud, its terms linked, handed to DeepTip.
+                Need(7);
+                var text = Element(a[1], a, false).AddComponent<TextMeshProUGUI>();
+                text.fontSize = 18;
+                text.text = Api.Link(Rest(line, 6));
+                Api.AttachLinks(text);
+                Frame();
+                break;
+            }
             case "unmark": Need(2); Api.Unmark(Named(a[1])); Frame(); break;
             case "tooltip":
             {
@@ -271,15 +282,16 @@ internal static class Program
             case "closeall": Api.CloseAll(); break;
             case "value":
             {
-                Need(3);
+                Need(2);
                 var text = Rest(line, 2);
-                Api.SetValue(a[1], () => text);
+                if (a.Length == 2) Api.RemoveValue(a[1]);
+                else Api.SetValue(a[1], () => text);
                 Api.Refresh();
                 break;
             }
             case "render": Console.WriteLine("render: " + Api.Render(Rest(line, 1))); break;
             case "link": Console.WriteLine("link: " + Api.Link(Rest(line, 1))); break;
-            case "ask": Need(2); Console.WriteLine($"ask: has={Api.Has(a[1])} title={Api.Title(a[1]) ?? "-"} short={Api.Short(a[1]) ?? "-"}"); break;
+            case "ask": Need(2); Console.WriteLine($"ask: has={Api.Has(a[1])} title={Api.Title(a[1]) ?? "-"} short={Api.Short(a[1]) ?? "-"} locale={Api.Locale}"); break;
             case "set": Need(4); Set(a[1], a[2], Rest(line, 3)); Frame(); break;
             case "show": Show(); break;
             default: throw new ArgumentException("unknown command " + a[0]);
@@ -300,7 +312,8 @@ internal static class Program
             type == typeof(KeyboardShortcut) ? new KeyboardShortcut(Key(value.Split('+')[0]), value.Split('+').Skip(1).Select(Key).ToArray()) :
             type == typeof(Color) ? HtmlColor(value) :
             value;
-        Console.WriteLine($"set: {entry.Section} / {entry.Key} = {entry.BoxedValue}");
+        var shown = entry.BoxedValue is Color c ? "#" + ColorUtility.ToHtmlStringRGB(c) : entry.BoxedValue;
+        Console.WriteLine($"set: {entry.Section} / {entry.Key} = {shown}");
     }
 
     private static Color HtmlColor(string html)
@@ -310,7 +323,8 @@ internal static class Program
         return new Color(Part(0), Part(2), Part(4));
     }
 
-    /// <summary>Every open window, bottom to top, then the Compendium when it is open.</summary>
+    /// <summary>Every open window, bottom to top, then the other mods' pages, the game's own tooltip
+    /// when DeepTip has not adopted it, and the Compendium when it is open.</summary>
     private static void Show()
     {
         foreach (var w in Manager.Windows)
@@ -327,6 +341,20 @@ internal static class Program
                 if (text != null && text.isActiveAndEnabled && text.text.Length > 0) Print("  " + name.ToLowerInvariant() + ": ", text.text);
             }
             foreach (var text in w.View.Texts) Links(text);
+        }
+        foreach (var page in elements.Values.Select(go => go.GetComponent<TMP_Text>()).Where(t => t != null))
+        {
+            var b = Geo.ScreenBox(page.rectTransform);
+            Console.WriteLine($"page {page.name} box=({b.Left:0},{b.Top:0})-({b.Right:0},{b.Bottom:0})");
+            Print("  text: ", page.text);
+            Links(page);
+        }
+        var tip = UITooltip.m_tooltip;
+        if (tip != null && tip.activeInHierarchy && Manager.Adopted?.View.Root != tip)
+        {
+            var b = Geo.ScreenBox((RectTransform)Utils.FindChild(tip.transform, "Bkg"));
+            string Of(string name) => Plain(Utils.FindChild(tip.transform, name).GetComponent<TMP_Text>().text);
+            Console.WriteLine($"game tooltip: {Of("Topic")} | {Of("Text")} box=({b.Left:0},{b.Top:0})-({b.Right:0},{b.Bottom:0})");
         }
         if (dialog != null && dialog.gameObject.activeSelf)
         {

@@ -227,7 +227,8 @@ public class JobTests
     Assert.Contains("> tiptext sword Now about weight.\nevent: Closed valheim.stamina\n", output);
     Assert.Contains("text: Now about [weight](valheim.weight).", shown[1]);
     Assert.Contains("valheim tooltip (pinned copy) parent=- pinned=yes", shown[2]);
-    Assert.DoesNotContain("Axe", shown[3]);
+    Assert.DoesNotContain("Axe", shown[3].Split("game tooltip:")[0]);
+    Assert.Contains("game tooltip: Axe | Chops wood. box=(636,336)-(956,486)", shown[3]);
   }
 
   [Fact]
@@ -265,20 +266,28 @@ public class JobTests
       ask mod.gold
       render **a** [[mod.gold]]
       link Some gold here, more gold.
-      element bag 100 100 80 40 x
+      page notes 100 100 300 60 Mind your stamina today.
+      move 222 111
+      wait 0.6
+      element bag 500 500 80 40 x
       open mod.gold bag pinned
       value price 12
+      show
+      value price
       show
       closeall
       unregister Mod
       ask mod.gold
       """);
     Assert.Contains("event: Changed\nregister: True", output);
-    Assert.Contains("ask: has=True title=Gold short=Shiny", output);
+    Assert.Contains("ask: has=True title=Gold short=Shiny locale=en", output);
     Assert.Contains("render: <b>a</b> <link=\"dt:mod.gold\"><color=#F6C453>Gold</color></link>", output);
     Assert.Contains("link: Some <link=\"dt:mod.gold\"><color=#F6C453>gold</color></link> here, more gold.", output);
     Assert.Contains("event: Pinned mod.gold\nevent: Opened mod.gold\nopen: True", output);
+    Assert.Contains("page notes box=(100,100)-(400,160)\n  text: Mind your [stamina](valheim.stamina) today.\n  link dt:valheim.stamina at (222,111)", output.Shown()[0]);
+    Assert.Contains("event: Opened valheim.stamina\n> element bag", output);
     Assert.Contains("body: Worth 12 coins.", output.Shown()[0]);
+    Assert.Contains("body: Worth {price} coins.", output.Shown()[1]);
     Assert.Contains("> closeall\nevent: Closed mod.gold\n> unregister Mod\nevent: Changed", output);
     Assert.Contains("ask: has=False title=- short=-", output);
   }
@@ -302,6 +311,7 @@ public class JobTests
     var shown = output.Shown();
     Assert.Matches(@"window 1 key=valheim.stamina parent=- pinned=no box=\(100,\d+\)-\(\d+,292\)", shown[0]);
     Assert.DoesNotContain("hint:", shown[0]);
+    Assert.Contains("Link = #FF0000\n", output);
     Assert.Contains("<color=#FF0000>Stamina", output);
     Assert.Contains("> set General Enabled false\nevent: Closed valheim.stamina", output);
   }
