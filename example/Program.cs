@@ -329,12 +329,11 @@ internal static class Program
     {
         foreach (var w in Manager.Windows)
         {
-            var b = w.ScreenBox();
             var what = w.Key.Length > 0 ? "key=" + w.Key : w.Adopted ? "valheim tooltip (adopted)" : "valheim tooltip (pinned copy)";
             var bar = Utils.FindChild(w.View.Root.transform, "Lock");
             var state = (bar != null && bar.gameObject.activeInHierarchy ? $" lock={bar.GetComponent<Image>().fillAmount:0.00}" : "")
                         + (w.FlashUntil > Time.unscaledTime ? " flash" : "");
-            Console.WriteLine($"window {w.Id} {what} parent={w.Parent?.Id.ToString() ?? "-"} pinned={(w.Pinned ? "yes" : "no")} box=({b.Left:0},{b.Top:0})-({b.Right:0},{b.Bottom:0}){state}");
+            Console.WriteLine($"window {w.Id} {what} parent={w.Parent?.Id.ToString() ?? "-"} pinned={(w.Pinned ? "yes" : "no")} {Box(w.ScreenBox())}{state}");
             foreach (var name in new[] { "Topic", "Badge", "Body", "See", "Hint", "Text" })
             {
                 var text = Utils.FindChild(w.View.Root.transform, name)?.GetComponent<TMP_Text>();
@@ -344,17 +343,15 @@ internal static class Program
         }
         foreach (var page in elements.Values.Select(go => go.GetComponent<TMP_Text>()).Where(t => t != null))
         {
-            var b = Geo.ScreenBox(page.rectTransform);
-            Console.WriteLine($"page {page.name} box=({b.Left:0},{b.Top:0})-({b.Right:0},{b.Bottom:0})");
+            Console.WriteLine($"page {page.name} {Box(Geo.ScreenBox(page.rectTransform))}");
             Print("  text: ", page.text);
             Links(page);
         }
         var tip = UITooltip.m_tooltip;
         if (tip != null && tip.activeInHierarchy && Manager.Adopted?.View.Root != tip)
         {
-            var b = Geo.ScreenBox((RectTransform)Utils.FindChild(tip.transform, "Bkg"));
             string Of(string name) => Plain(Utils.FindChild(tip.transform, name).GetComponent<TMP_Text>().text);
-            Console.WriteLine($"game tooltip: {Of("Topic")} | {Of("Text")} box=({b.Left:0},{b.Top:0})-({b.Right:0},{b.Bottom:0})");
+            Console.WriteLine($"game tooltip: {Of("Topic")} | {Of("Text")} {Box(Geo.ScreenBox((RectTransform)Utils.FindChild(tip.transform, "Bkg")))}");
         }
         if (dialog != null && dialog.gameObject.activeSelf)
         {
@@ -363,6 +360,8 @@ internal static class Program
             Links(dialog.m_textArea);
         }
     }
+
+    private static string Box(DeepTip.Core.Box b) => $"box=({b.Left:0},{b.Top:0})-({b.Right:0},{b.Bottom:0})";
 
     /// <summary>Where a text's links are on the screen, to point at them.</summary>
     private static void Links(TMP_Text text)

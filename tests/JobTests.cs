@@ -279,15 +279,16 @@ public class JobTests
       unregister Mod
       ask mod.gold
       """);
+    var shown = output.Shown();
     Assert.Contains("event: Changed\nregister: True", output);
     Assert.Contains("ask: has=True title=Gold short=Shiny locale=en", output);
     Assert.Contains("render: <b>a</b> <link=\"dt:mod.gold\"><color=#F6C453>Gold</color></link>", output);
     Assert.Contains("link: Some <link=\"dt:mod.gold\"><color=#F6C453>gold</color></link> here, more gold.", output);
     Assert.Contains("event: Pinned mod.gold\nevent: Opened mod.gold\nopen: True", output);
-    Assert.Contains("page notes box=(100,100)-(400,160)\n  text: Mind your [stamina](valheim.stamina) today.\n  link dt:valheim.stamina at (222,111)", output.Shown()[0]);
+    Assert.Contains("page notes box=(100,100)-(400,160)\n  text: Mind your [stamina](valheim.stamina) today.\n  link dt:valheim.stamina at (222,111)", shown[0]);
     Assert.Contains("event: Opened valheim.stamina\n> element bag", output);
-    Assert.Contains("body: Worth 12 coins.", output.Shown()[0]);
-    Assert.Contains("body: Worth {price} coins.", output.Shown()[1]);
+    Assert.Contains("body: Worth 12 coins.", shown[0]);
+    Assert.Contains("body: Worth {price} coins.", shown[1]);
     Assert.Contains("> closeall\nevent: Closed mod.gold\n> unregister Mod\nevent: Changed", output);
     Assert.Contains("ask: has=False title=- short=-", output);
   }
