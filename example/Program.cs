@@ -98,8 +98,8 @@ internal static class Program
         dialog.m_textArea = Text(compendium.transform, "Text", 20, 80, 1160, 800, 18, font);
         compendium.SetActive(false);
 
-        Localization.instance = new Localization();
-        ZInput.instance = new ZInput();
+        Localization.instance ??= new Localization();
+        ZInput.instance ??= new ZInput();
     }
 
     private static GameObject Child(Transform parent, string name, float x, float y, float w, float h)
@@ -190,6 +190,13 @@ internal static class Program
         {
             case "screen": Need(3); Screen.width = int.Parse(a[1]); Screen.height = int.Parse(a[2]); Frame(); break;
             case "scale": Need(2); hudScaler.scaleFactor = F(a[1]); Frame(); break;
+            case "scene":
+                // As a scene load: the hud and all on it go, and the new scene builds its own.
+                Object.Destroy(hudScaler.gameObject);
+                elements.Clear();
+                BuildHud();
+                Frame();
+                break;
             case "lang": Need(2); Localization.instance.SetLanguage(a[1]); Frame(); break;
             case "word": Need(3); Localization.instance.AddWord(a[1], Rest(line, 2)); break;
             case "element":

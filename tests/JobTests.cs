@@ -265,6 +265,7 @@ public class JobTests
       register Mod {file}/mod.json
       ask mod.gold
       render **a** [[mod.gold]]
+      render Type </NOPARSE> to end it.
       link Some gold here, more gold.
       page notes 100 100 300 60 Mind your stamina today.
       move 222 111
@@ -283,6 +284,7 @@ public class JobTests
     Assert.Contains("event: Changed\nregister: True", output);
     Assert.Contains("ask: has=True title=Gold short=Shiny locale=en", output);
     Assert.Contains("render: <b>a</b> <link=\"dt:mod.gold\"><color=#F6C453>Gold</color></link>", output);
+    Assert.Contains("render: <noparse>Type </ NOPARSE> to end it.</noparse>", output);
     Assert.Contains("link: Some <link=\"dt:mod.gold\"><color=#F6C453>gold</color></link> here, more gold.", output);
     Assert.Contains("event: Pinned mod.gold\nevent: Opened mod.gold\nopen: True", output);
     Assert.Contains("page notes box=(100,100)-(400,160)\n  text: Mind your [stamina](valheim.stamina) today.\n  link dt:valheim.stamina at (222,111)", shown[0]);
@@ -324,8 +326,14 @@ public class JobTests
       scale 2
       {Hover}
       show
+      scene
+      scale 2
+      {Hover}
+      show
       """);
     Assert.Contains("Look taken from Valheim's tooltip: font Norse, size 15.", output);
     Assert.Contains("box=(100,148)-(940,", output.Shown()[0]);
+    // The new scene's GuiScaler is followed, not the destroyed one's.
+    Assert.Contains("box=(100,148)-(940,", output.Shown()[1]);
   }
 }

@@ -328,9 +328,9 @@ namespace DeepTip.Core
         /// damit er keine Rich-Text-Tags einschleusen kann.</summary>
         public static string Plain(string text)
         {
-            // Only '<' triggers wrapping. A closing noparse inside the text gets a space so it
-            // cannot end the wrapper early. text must not be null.
-            return text.IndexOf('<') < 0 ? text : "<noparse>" + text.Replace("</noparse>", "</ noparse>") + "</noparse>";
+            // Only '<' triggers wrapping. A closing noparse inside the text, in any letter case,
+            // gets a space so it cannot end the wrapper early. text must not be null.
+            return text.IndexOf('<') < 0 ? text : "<noparse>" + Regex.Replace(text, "</noparse>", m => m.Value.Insert(2, " "), RegexOptions.IgnoreCase) + "</noparse>";
         }
     }
 }

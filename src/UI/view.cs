@@ -156,8 +156,9 @@ internal sealed class GlossaryView: IView {
   internal static void SyncScale() {
     if (scaler == null) return;
 
-    // GuiScaler is searched for once and kept; the scale factor is reread on every call.
-    valheimScaler ??= Object.FindFirstObjectByType<GuiScaler>();
+    // GuiScaler is searched for again only once the kept one is gone (a scene load destroys it);
+    // the scale factor is reread on every call.
+    if (valheimScaler == null) valheimScaler = Object.FindFirstObjectByType<GuiScaler>();
     float factor = valheimScaler != null && valheimScaler.m_canvasScaler != null ? valheimScaler.m_canvasScaler.scaleFactor : 1f;
     // Factors at or below 0.01 are ignored so the canvas is never scaled to nothing; equal values
     // are skipped so the scaler is not dirtied needlessly.

@@ -167,6 +167,8 @@ namespace DeepTip.Valheim
                 img.color = new Color(0f, 0f, 0f, .6f);
 
                 search = go.GetComponent<TMP_InputField>();
+                // A rebuilt dialog gets a new field; it shows the query that still filters.
+                search.text = query;
 
                 // Style both text children; the placeholder gets its own colour and text.
                 foreach (var tmp in go.GetComponentsInChildren<TextMeshProUGUI>(true))
