@@ -17,7 +17,7 @@ public static class Api
     /// <summary>
     /// Same string as Plugin.Guid, so other mods can depend on this plugin by this constant.
     /// </summary>
-    public const string Guid = "sollavex.deeptip";
+    public const string Guid = Plugin.Guid;
     /// <summary>
     /// API level for other mods, separate from the plugin's release version string.
     /// </summary>
@@ -47,7 +47,7 @@ public static class Api
     {
         try
         {
-            foreach (var warning in Glossary.Add(owner, json, locale, 20, null))
+            foreach (var warning in Glossary.Add(owner, json, locale, Glossary.Api, null))
                 Plugin.Log.LogWarning(owner + ": " + warning);
             return true;
         }
@@ -67,7 +67,7 @@ public static class Api
         if (!Directory.Exists(folder)) return 0;
         return Directory.GetFiles(folder, "*.json")
             .OrderBy(f => f, StringComparer.OrdinalIgnoreCase)
-            .Count(f => Loader.Load(owner, File.ReadAllText(f), Path.GetFileName(f), 20));
+            .Count(f => Loader.Load(owner, File.ReadAllText(f), Path.GetFileName(f), Glossary.Api));
     }
 
     public static void Unregister(string owner) => Glossary.Remove(owner);

@@ -27,7 +27,7 @@ internal static class Loader
             using var stream = assembly.GetManifestResourceStream(resource);
             if (stream == null) continue;
             using var reader = new StreamReader(stream);
-            files += Load("DeepTip", reader.ReadToEnd(), resource.Substring(ResourcePrefix.Length), 0) ? 1 : 0;
+            files += Load("DeepTip", reader.ReadToEnd(), resource.Substring(ResourcePrefix.Length), Glossary.BuiltIn) ? 1 : 0;
         }
 
         int folders = 0;
@@ -42,7 +42,7 @@ internal static class Loader
                 var owner = Owner(folder);
                 int before = files;
                 foreach (var file in Directory.GetFiles(folder, "*.json").OrderBy(x => x, StringComparer.OrdinalIgnoreCase))
-                    files += Load(owner, File.ReadAllText(file), Path.GetFileName(file), 10) ? 1 : 0;
+                    files += Load(owner, File.ReadAllText(file), Path.GetFileName(file), Glossary.PluginFiles) ? 1 : 0;
                 // Counts a folder only if at least one of its files parsed.
                 folders += files > before ? 1 : 0;
             }
@@ -58,7 +58,7 @@ internal static class Loader
         if (Directory.Exists(configFolder))
         {
             foreach (var file in Directory.GetFiles(configFolder, "*.json").OrderBy(x => x, StringComparer.OrdinalIgnoreCase))
-                files += Load("config/DeepTip", File.ReadAllText(file), Path.GetFileName(file), 30) ? 1 : 0;
+                files += Load("config/DeepTip", File.ReadAllText(file), Path.GetFileName(file), Glossary.UserFiles) ? 1 : 0;
         }
 
         Plugin.Log.LogInfo($"Glossary: {files} files ({folders} mod folders), entries per locale {Glossary.Summary()}.");

@@ -61,7 +61,7 @@ public static class AutoLink
     var linked = new HashSet<string>(StringComparer.Ordinal);
     if (exclude != null) linked.Add(exclude);
     // Keys already linked in the text count as used, so they are not linked a second time.
-    foreach (Match m in Regex.Matches(tmp, @"<link=""?" + Regex.Escape("dt:") + @"([^"">]+)")) linked.Add(m.Groups[1].Value);
+    foreach (Match m in Regex.Matches(tmp, @"<link=""?" + Regex.Escape(Markup.LinkPrefix) + @"([^"">]+)")) linked.Add(m.Groups[1].Value);
 
     var sb = new StringBuilder(tmp.Length + 64);
     int linkDepth = 0, skipDepth = 0, i = 0;

@@ -71,7 +71,7 @@ namespace DeepTip.UI
             var id = text.textInfo.linkInfo[index].GetLinkID();
             // Only links with the dt: prefix are ours; "dt:valheim.stamina" yields
             // "valheim.stamina", and any other link gives null.
-            return id.StartsWith("dt:", StringComparison.Ordinal) ? id.Substring("dt:".Length) : null;
+            return id.StartsWith(Markup.LinkPrefix, StringComparison.Ordinal) ? id.Substring(Markup.LinkPrefix.Length) : null;
         }
 
         /// <summary>The screen box around a link's visible glyphs; the whole
