@@ -124,9 +124,8 @@ namespace DeepTip.Core
             var root = Json.Parse(json) as Json.JsonObject;
             if (root == null) { problems.Add("a glossary file must be a JSON object"); return problems; }
 
-            string loc;
             // "$locale" counts only if it is a string. Any other value type is treated as absent.
-            loc = root.TryGetValue("$locale", out var lv) ? lv as string : null;
+            string loc = root.TryGetValue("$locale", out var lv) ? lv as string : null;
             if (string.IsNullOrEmpty(loc) && fileName != null)
             {
                 // The extension is dropped first, so "portal.de.json" gives "portal.de" and then
@@ -273,7 +272,7 @@ namespace DeepTip.Core
             return false;
         }
 
-        public static bool Has(string key) { Entry e; return TryGet(key, out e, out string _); }
+        public static bool Has(string key) { return TryGet(key, out _, out _); }
 
         /// <summary>Oberfläche-Texte (close, pin, missing, …). Sprach-Fallback: übersetzt,
         /// Basis (en) steht fest im Code. Name unbekannt = Name zurückgeben.</summary>

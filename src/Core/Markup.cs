@@ -132,8 +132,8 @@ namespace DeepTip.Core
                         if (Glossary.KeyPattern.IsMatch(key))
                         {
                             Flush();
-                            string line = bar < 0 ? null : inner.Substring(bar + 1).Trim();
-                            output.Add(new Node { Kind = Kind.Link, Value = key, LinkText = string.IsNullOrEmpty(line) ? null : line });
+                            string label = bar < 0 ? null : inner.Substring(bar + 1).Trim();
+                            output.Add(new Node { Kind = Kind.Link, Value = key, LinkText = string.IsNullOrEmpty(label) ? null : label });
                             i = close + 2;
                             continue;
                         }
@@ -305,8 +305,7 @@ namespace DeepTip.Core
         /// <summary>TMP-Text für einen Eintrags-Link: der eigene Eintrag fett, unbekannte Schlüssel in der Missing-Farbe.</summary>
         public static string Link(string key, string text, string selfKey, Style style)
         {
-            Entry entry;
-            bool known = Glossary.TryGet(key, out entry, out _);
+            bool known = Glossary.TryGet(key, out Entry entry, out _);
             // Explicit link text wins over the title. An unknown key shows the key itself.
             string label = Plain(text ?? (known ? entry.Title : key));
 

@@ -233,11 +233,11 @@ internal static class Manager
         {
             // Reading marks the wheel read as a peek rather than a consumption.
             Reading = true;
-            float w2 = ZInput.GetMouseScrollWheel();
+            float wheel = ZInput.GetMouseScrollWheel();
             Reading = false;
             // Only the sign is used, so scrolling moves one step per frame regardless of wheel
             // speed.
-            if (Mathf.Abs(w2) > 0.0001f) hoverWin.View.Scroll(Mathf.Sign(w2));
+            if (Mathf.Abs(wheel) > 0.0001f) hoverWin.View.Scroll(Mathf.Sign(wheel));
         }
 
         Keys(p, now, hoverWin, pageText, link, slot);
